@@ -1,6 +1,7 @@
 using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace BraviNia
 {
@@ -16,6 +17,14 @@ namespace BraviNia
         internal static ConfigEntry<string> ManualExclude;
         internal static ConfigEntry<bool> DebugLogging;
         internal static ConfigEntry<bool> AudioDebugLogging;
+        internal static ConfigEntry<KeyCode> NextPoseKey;
+        internal static ConfigEntry<KeyCode> PrevPoseKey;
+        internal static ConfigEntry<KeyCode> LeftKey;
+        internal static ConfigEntry<KeyCode> RightKey;
+        internal static ConfigEntry<KeyCode> RaiseKey;
+        internal static ConfigEntry<KeyCode> LowerKey;
+        internal static ConfigEntry<KeyCode> AwayKey;
+        internal static ConfigEntry<KeyCode> CloserKey;
 
         internal static void Bind(ConfigFile config)
         {
@@ -42,6 +51,16 @@ namespace BraviNia
             // Diagnostics entries use plain Bind, so each client keeps its own value.
             DebugLogging = config.Bind("Diagnostics", "DebugLogging", false, "Enable additional ZBraviNia diagnostic logging. Local client setting; not synchronized.");
             AudioDebugLogging = config.Bind("Diagnostics", "AudioDebugLogging", false, "Enable detailed AudioRoutingService logging. Local client setting; not synchronized.");
+
+            // Control keys are local settings too, so each client keeps its own keys.
+            NextPoseKey = config.Bind("Controls", "NextPoseKey", KeyCode.Home, "Shows the next armor display pose while placing. Local client setting; not synchronized.");
+            PrevPoseKey = config.Bind("Controls", "PrevPoseKey", KeyCode.End, "Shows the previous armor display pose while placing. Local client setting; not synchronized.");
+            LeftKey = config.Bind("Controls", "LeftKey", KeyCode.LeftArrow, "Moves the placement ghost left. Local client setting; not synchronized.");
+            RightKey = config.Bind("Controls", "RightKey", KeyCode.RightArrow, "Moves the placement ghost right. Local client setting; not synchronized.");
+            RaiseKey = config.Bind("Controls", "RaiseKey", KeyCode.UpArrow, "Raises the placement ghost. Local client setting; not synchronized.");
+            LowerKey = config.Bind("Controls", "LowerKey", KeyCode.DownArrow, "Lowers the placement ghost. Local client setting; not synchronized.");
+            AwayKey = config.Bind("Controls", "AwayKey", KeyCode.PageUp, "Moves the placement ghost away from the camera. Local client setting; not synchronized.");
+            CloserKey = config.Bind("Controls", "CloserKey", KeyCode.PageDown, "Moves the placement ghost towards the camera. Local client setting; not synchronized.");
         }
 
         private static ConfigEntry<T> BindSynced<T>(ConfigFile config, string section, string key, T value, string description)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using BepInEx;
-using LitJson2; // For JSON deserialization
+using LitJson; // For JSON deserialization
 
 namespace BraviNia
 {

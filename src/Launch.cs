@@ -257,7 +257,7 @@ namespace BraviNia
         private void OnDestroy()
         {
             // Null-conditional because Awake may have failed before the Harmony instance was made.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             ServerSyncBridge.Reset();
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using WeaponCrateRotatePatch;
+using static BraviNia.WeaponCrateRotatePatch;
 
 namespace BraviNia
 {
@@ -120,6 +120,10 @@ namespace BraviNia
                     return false;
                 }
             }
+
+            // Colliders are sanitized before the Piece is set up; with RemoveAllMeshColliders false,
+            // readable mesh colliders are kept.
+            ColliderSanitizer.SanitizeForBuildPiece(visualRoot, RemoveAllMeshColliders, Launch.DebugLog, Launch.projectName);
 
             // --- Piece ---
             Piece p = prefab.GetComponent<Piece>();
