@@ -34,13 +34,14 @@ namespace BraviNia
         public List<EffectInfo> unequipEffect;
 
         /// <summary>
-        /// The list argument is not read; the result always holds an empty effect prefab array.
+        /// The result holds the EffectData of each enabled entry of the list, in list order.
         /// </summary>
         public EffectList createEffectListFromInfo(List<EffectInfo> list)
         {
             var effectList = new EffectList();
            
             var selectedEffects = new List<EffectList.EffectData>();
+            foreach (EffectInfo info in list) if (info.enabled) selectedEffects.Add(createEffectData(info));
             effectList.m_effectPrefabs = selectedEffects.ToArray();
             return effectList;
         }
