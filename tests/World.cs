@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using BraviNia;
@@ -34,12 +35,59 @@ namespace Tests
             File.WriteAllText(Path.Combine(config, "ZBraviNia-translation", "Polish.json"),
                 "{\"item_weaponcrate_bal\": \"Skrzynia na bron\"}");
             Chainloader.Load(Root, typeof(Launch).Assembly);
+            string otherMod = Path.Combine(Root, "plugins", "OtherMod");
+            Directory.CreateDirectory(otherMod);
+            File.WriteAllText(Path.Combine(otherMod, "othermod_loose"), OtherModPlugin.Bundle("othermod_loose", "LooseMace", "Clubs"));
+            Chainloader.Load(Root, typeof(OtherModPlugin).Assembly, Path.Combine(otherMod, "OtherMod.dll"));
             GameHost.Start("English");
             GameHost.EnterWorld();
             Engine.StepFrame();
         }
 
         public static Launch Plugin => (Launch)Chainloader.PluginInfos[Launch.PluginGUID].Instance;
+
+        /// <summary>A database like the game's, with these items added.</summary>
+        public static ObjectDB Database(IEnumerable<GameObject> extra, bool amber = true)
+        {
+            var holder = new GameObject("_OtherDB");
+            holder.SetActive(false);
+            ObjectDB db = holder.AddComponent<ObjectDB>();
+            ObjectDB game = GameHost.GameBundle.LoadAsset<GameObject>("_ObjectDB").GetComponent<ObjectDB>();
+            db.m_items = game.m_items.Where(i => amber || i.name != "Amber").Concat(extra).ToList();
+            db.m_recipes = game.m_recipes.ToList();
+            return db;
+        }
+
+        /// <summary>A copy of a game item, as another mod makes one in code.</summary>
+        public static GameObject Copy(string prefab, string name)
+        {
+            var holder = new GameObject("_Prefabs");
+            holder.SetActive(false);
+            GameObject copy = UnityEngine.Object.Instantiate(GameHost.GameBundle.LoadAsset<GameObject>(prefab), holder.transform);
+            copy.name = name;
+            return copy;
+        }
+
+        /// <summary>Puts a crate in the local player's hand.</summary>
+        public static Player HoldCrate()
+        {
+            Player player = Player.m_localPlayer;
+            player.EquipItem(player.GetInventory().AddItem(Launch.WeaponCratePrefabName, 1, 1));
+            return player;
+        }
+
+        /// <summary>Runs a change to the crate's table, then puts the table back as it was.</summary>
+        public static void Restoring(System.Action change)
+        {
+            List<GameObject> kept = WeaponCrateBuilder.CrateTable.m_pieces.ToList();
+            try { change(); }
+            finally
+            {
+                WeaponCrateBuilder.CrateTable.m_pieces.Clear();
+                WeaponCrateBuilder.CrateTable.m_pieces.AddRange(kept);
+                GameHost.EnterWorld();
+            }
+        }
 
         public void LogEvent(object sender, LogEventArgs eventArgs) => Log.Add(eventArgs.Data?.ToString());
     }

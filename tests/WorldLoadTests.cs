@@ -123,36 +123,27 @@ namespace Tests
             Assert.Single(CrateRecipes());
         }
 
-        private static ObjectDB Database(bool amber, params Recipe[] recipes)
-        {
-            var holder = new GameObject("_OtherDB");
-            holder.SetActive(false);
-            ObjectDB db = holder.AddComponent<ObjectDB>();
-            db.m_items = GameHost.GameBundle.LoadAsset<GameObject>("_ObjectDB").GetComponent<ObjectDB>().m_items
-                .Where(i => amber || i.name != "Amber").ToList();
-            db.m_recipes = recipes.ToList();
-            return db;
-        }
-
         [Fact]
         public void TheRecipeWaitsForTheWorkbenchAndBackfillsAMissingStation()
         {
             try
             {
                 ZNetScene.instance.m_namedPrefabs.Remove("piece_workbench".GetStableHashCode());
-                ObjectDB.instance.CopyOtherDB(Database(true, ScriptableObject.CreateInstance<Recipe>()));
+                ObjectDB.instance.CopyOtherDB(World.Database(new GameObject[0]));
                 Assert.Empty(CrateRecipes());
 
                 GameHost.EnterWorld();
                 Recipe old = ScriptableObject.CreateInstance<Recipe>();
                 old.name = "Recipe_" + Launch.WeaponCratePrefabName;
                 old.m_item = ObjectDB.instance.GetItemPrefab(Launch.WeaponCratePrefabName).GetComponent<ItemDrop>();
-                ObjectDB.instance.CopyOtherDB(Database(true, old));
+                ObjectDB db = World.Database(new GameObject[0]);
+                db.m_recipes.Add(old);
+                ObjectDB.instance.CopyOtherDB(db);
                 Assert.Same(old, CrateRecipes().Single());
                 Assert.Equal("piece_workbench", old.m_craftingStation.name);
                 Assert.Same(old.m_craftingStation, old.m_repairStation);
 
-                ObjectDB.instance.CopyOtherDB(Database(false, ScriptableObject.CreateInstance<Recipe>()));
+                ObjectDB.instance.CopyOtherDB(World.Database(new GameObject[0], amber: false));
                 Assert.Null(ObjectDB.instance.GetItemPrefab(Launch.WeaponCratePrefabName));
                 Assert.Empty(CrateRecipes());
             }

@@ -65,8 +65,9 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
         public static GameObject ManagerObject { get; private set; }
 
-        /// <summary>The host's start: sets the BepInEx folder and loads the plugins of an assembly.</summary>
-        public static void Load(string bepInExRoot, Assembly assembly)
+        /// <summary>The host's start: sets the BepInEx folder and loads the plugins of an assembly,
+        /// recorded at the DLL's location (the assembly's own unless the host names one).</summary>
+        public static void Load(string bepInExRoot, Assembly assembly, string location = null)
         {
             Paths.BepInExRootPath = bepInExRoot;
             if (ManagerObject == null)
@@ -77,7 +78,7 @@ namespace BepInEx.Bootstrap
             foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var meta = type.GetCustomAttribute<BepInPlugin>();
-                var info = new PluginInfo { Metadata = meta, Location = assembly.Location };
+                var info = new PluginInfo { Metadata = meta, Location = location ?? assembly.Location };
                 PluginInfos[meta.GUID] = info;
                 info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
             }
