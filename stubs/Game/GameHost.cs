@@ -1,6 +1,6 @@
 // Stand-in for the game executable's own start: its vanilla content is one hex-named game
-// bundle (embedded here); Start sets up audio, localization and the start menu, EnterWorld makes
-// the world's objects (ZNet, ZNetScene, ObjectDB, the local Player and the HUD) as a login does.
+// bundle (embedded here); Start sets up audio, the HUD, localization and the start menu;
+// EnterWorld makes the world's objects (ZNet, ZNetScene, ObjectDB, the local Player) as a login does.
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -19,6 +19,7 @@ public static class GameHost
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(GameBundleName))
                 GameBundle = AssetBundle.LoadFromStream(s);
         Object.Instantiate(GameBundle.LoadAsset<GameObject>("_AudioMan"));
+        Object.Instantiate(GameBundle.LoadAsset<GameObject>("_Hud"));
         Localization.Initialize(language);
         new GameObject("_FejdStartup").AddComponent<FejdStartup>();
     }
@@ -36,7 +37,6 @@ public static class GameHost
         s_world.AddComponent<MessageHud>();
         Object.Instantiate(GameBundle.LoadAsset<GameObject>("_NetScene"), s_world.transform);
         Object.Instantiate(GameBundle.LoadAsset<GameObject>("_ObjectDB"), s_world.transform);
-        Object.Instantiate(GameBundle.LoadAsset<GameObject>("_Hud"), s_world.transform);
         Player.m_localPlayer = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), s_world.transform).GetComponent<Player>();
         return Player.m_localPlayer;
     }

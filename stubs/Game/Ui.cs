@@ -134,7 +134,6 @@ public class BuildUi : MonoBehaviour
         if (tool == m_currentBuildTool) return;
         m_currentBuildTool = tool;
         UpdateTagButtons(true);
-        if (m_pieceList.m_availableTags.Count > 0) OnSelectTag(m_pieceList.m_availableTags[0]);
     }
 
     public void UpdateTagButtons(bool force)
