@@ -76,10 +76,39 @@ namespace Tests
             return player;
         }
 
+        /// <summary>Selects a display piece of the crate and aims the placement ray at a point.</summary>
+        public static void Aim(string prefab, Vector3 point)
+        {
+            PieceTable table = WeaponCrateBuilder.CrateTable;
+            table.UpdateAvailable();
+            table.SetSelected(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<Piece>());
+            Player.m_localPlayer.m_rayHit = new Player.RayHit { point = point };
+            Engine.StepFrame();
+        }
+
+        /// <summary>Holds a key or button for one frame.</summary>
+        public static void Press(KeyCode key, string button = null)
+        {
+            if (button != null) ZInput.SetButton(button, true);
+            else ZInput.SetKey(key, true);
+            Engine.StepFrame();
+            ZInput.SetButton(button ?? "", false);
+            ZInput.SetKey(key, false);
+        }
+
+        /// <summary>Presses the place input; the display placed, if any.</summary>
+        public static ItemDrop Place()
+        {
+            int before = ItemDrop.s_instances.Count;
+            Press(KeyCode.None, "Attack");
+            return ItemDrop.s_instances.Count > before ? ItemDrop.s_instances.Last() : null;
+        }
+
         /// <summary>Runs a change to the crate's table, then puts the table back as it was.</summary>
         public static void Restoring(System.Action change)
         {
             List<GameObject> kept = WeaponCrateBuilder.CrateTable.m_pieces.ToList();
+            GameHost.EnterWorld();
             try { change(); }
             finally
             {

@@ -122,16 +122,18 @@ public class BuildUi : MonoBehaviour
     /// <summary>The pieces listed under the current tag.</summary>
     [NonSerialized] public List<Piece> m_shownPieces = new List<Piece>();
     private readonly List<BuildUiTagButton> m_tagButtons = new List<BuildUiTagButton>();
+    private Player m_player;
 
     private void Awake() => instance = this;
 
-    /// <summary>Follows the local player's build tool and lists its tags.</summary>
+    /// <summary>Follows the local player's build tool and lists its tags, anew for a new player.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         Player player = Player.m_localPlayer;
         PieceTable tool = player != null && player.InPlaceMode() ? player.m_buildPieces : null;
-        if (tool == m_currentBuildTool) return;
+        if (tool == m_currentBuildTool && player == m_player) return;
+        m_player = player;
         m_currentBuildTool = tool;
         UpdateTagButtons(true);
     }
