@@ -59,6 +59,25 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void WithoutTheArmorStandTheMaleStandServesWithItsBodyHidden()
+        {
+            GameHost.EnterWorld();
+            try
+            {
+                ZNetScene.instance.m_namedPrefabs.Remove("ArmorStand".GetStableHashCode());
+                ZNetScene.instance.m_namedPrefabs["ArmorStand_Male".GetStableHashCode()] = World.Copy("ArmorStand", "ArmorStand_Male");
+                World.HoldCrate();
+                World.Aim("ArmorBronzeChest", Vector3.zero);
+                Transform rig = Player.m_localPlayer.m_placementGhost.transform.Find(ArmorRig.RigName);
+                Assert.False(rig.GetComponentInChildren<VisEquipment>().m_bodyModel.enabled);
+            }
+            finally
+            {
+                GameHost.EnterWorld();
+            }
+        }
+
         [Theory]
         [InlineData(0, 0)]
         [InlineData(14, 9)]

@@ -56,6 +56,7 @@ namespace Tests
             World.Press(KeyCode.Keypad9);
             World.Press(KeyCode.End);
             Assert.Equal(new[] { "Pose: T-Pose", "Pose: A-Pose" }, MessageHud.instance.m_shown);
+            Assert.Equal(0, Ghost.transform.Find(ArmorRig.RigName).GetComponentInChildren<Animator>().GetInteger("Pose"));
             WeaponCrateRotatePatch.CurrentPose = 0;
         }
 

@@ -66,6 +66,9 @@ namespace Tests
             Shader shader = crate.GetComponentInChildren<MeshRenderer>(true).sharedMaterial.shader;
             Assert.Equal("Custom/Piece", shader.name);
             Assert.Contains(shader, GameHost.GameBundle.LoadAllAssets<Shader>());
+            int shaders = ShaderReplacment.shaders.Count;
+            GameHost.EnterWorld();
+            Assert.Equal(shaders, ShaderReplacment.shaders.Count);
         }
 
         [Fact]

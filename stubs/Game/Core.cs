@@ -159,13 +159,11 @@ public class ZPackage
     public void Write(int value) => m_writer.Write(value);
     public void Write(long value) => m_writer.Write(value);
     public void Write(float value) => m_writer.Write(value);
-    public void Write(bool value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value ?? "");
     public byte ReadByte() => m_reader.ReadByte();
     public int ReadInt() => m_reader.ReadInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] GetArray() => m_stream.ToArray();
 }
@@ -185,7 +183,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 }
 
 public class Game : MonoBehaviour

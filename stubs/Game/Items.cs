@@ -42,7 +42,6 @@ public class ItemDrop : MonoBehaviour
             public string m_description = "";
             public ItemType m_itemType;
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1;
             public PieceTable m_buildPieces;
             public Skills.SkillType m_skillType;
             public Material m_armorMaterial;

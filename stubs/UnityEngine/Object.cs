@@ -70,12 +70,9 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)Engine.Clone(original, null, true);
-            Transform t = copy is GameObject go ? go.transform : (copy as Component)?.transform;
-            if (t != null)
-            {
-                t.position = position;
-                t.rotation = rotation;
-            }
+            Transform t = ((GameObject)(Object)copy).transform;
+            t.position = position;
+            t.rotation = rotation;
             return copy;
         }
     }
@@ -91,7 +88,6 @@ namespace UnityEngine
         private bool m_activeSelf = true;
         internal bool m_asset;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
 
@@ -218,7 +214,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject?.name; set => m_gameObject.name = value; }
-        public string tag => m_gameObject.tag;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
@@ -236,7 +231,6 @@ namespace UnityEngine
         [SerializeField] private bool m_Enabled = true;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -290,8 +284,6 @@ namespace UnityEngine
         }
 
         private static float Div(float a, float b) => Math.Abs(b) < 1e-8f ? a : a / b;
-
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
 
         public void SetSiblingIndex(int index)
         {
@@ -347,7 +339,6 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
     }
@@ -456,17 +447,7 @@ namespace UnityEngine
 
         internal static Object Clone(Object original, Transform parent, bool worldPositionStays)
         {
-            if (original is GameObject go) return CloneTree(go, parent, worldPositionStays);
-            if (original is Component comp)
-            {
-                GameObject copy = CloneTree(comp.gameObject, parent, worldPositionStays);
-                int index = comp.gameObject.m_components.IndexOf(comp);
-                return copy.m_components[index];
-            }
-            Object clone = (Object)Activator.CreateInstance(original.GetType(), true);
-            CopyFields(original, clone, new Dictionary<Object, Object>());
-            clone.name = original.name + "(Clone)";
-            return clone;
+            return CloneTree((GameObject)original, parent, worldPositionStays);
         }
 
         private static GameObject CloneTree(GameObject original, Transform parent, bool worldPositionStays)
@@ -496,7 +477,7 @@ namespace UnityEngine
 
         private static GameObject Shell(GameObject original, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(original.name) { layer = original.layer, tag = original.tag };
+            var copy = new GameObject(original.name) { layer = original.layer };
             copy.SetActiveSilently(original.activeSelf);
             map[original] = copy;
             Transform ot = original.transform, ct = copy.transform;

@@ -6,7 +6,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         [SerializeField] private bool m_Enabled = true;
-        public bool isTrigger;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
     }
