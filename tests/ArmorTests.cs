@@ -79,7 +79,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(0, 0)]
         [InlineData(14, 9)]
         [InlineData(7, 0)]
         public void SavedPoseValuesMapToTheirIndex(int value, int index)

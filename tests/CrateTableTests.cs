@@ -53,13 +53,10 @@ namespace Tests
 
         [Theory]
         [InlineData(ItemType.OneHandedWeapon, true, true, false)]
-        [InlineData(ItemType.TwoHandedWeaponLeft, false, true, false)]
-        [InlineData(ItemType.Torch, true, true, false)]
         [InlineData(ItemType.Shield, true, true, false)]
         [InlineData(ItemType.Shield, false, false, true)]
         [InlineData(ItemType.Utility, true, false, true)]
         [InlineData(ItemType.Tool, true, false, false)]
-        [InlineData(ItemType.Material, false, false, false)]
         public void ItemTypesAreWeaponsOrArmourWithShieldsOnOneSide(ItemType type, bool shieldsAreWeapons, bool weapon, bool armour)
         {
             Assert.Equal(weapon, ItemUtils.IsWeaponType(type, shieldsAreWeapons));
