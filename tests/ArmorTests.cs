@@ -8,7 +8,6 @@ namespace Tests
     [Collection("World")]
     public class ArmorTests
     {
-        private static bool Near(Vector3 a, Vector3 b) => (a - b).magnitude < 0.001f;
 
         [Fact]
         public void WornArmourDisplaysShowADressedRigThatSettlesAndCollides()
@@ -34,9 +33,9 @@ namespace Tests
                 Assert.Null(rig.GetComponent<ArmorRigBounds>());
                 Engine.StepFrame(0.25f);
                 Bounds local = rig.GetComponent<ArmorRigBounds>().Local;
-                Assert.True(Near(new Vector3(0f, 1.3f, 0f), local.center) && Near(new Vector3(0.6f, 0.7f, 0.4f), local.size));
+                Assert.True(World.Near(new Vector3(0f, 1.3f, 0f), local.center) && World.Near(new Vector3(0.6f, 0.7f, 0.4f), local.size));
                 BoxCollider box = display.transform.Find("WeaponCrateArmorCollider").GetComponent<BoxCollider>();
-                Assert.True(Near(local.center, box.center) && Near(local.size, box.size));
+                Assert.True(World.Near(local.center, box.center) && World.Near(local.size, box.size));
                 Assert.False(animator.enabled);
 
                 WeaponCrateRotatePatch.CurrentPose = 0;
@@ -168,7 +167,7 @@ namespace Tests
             away.m_nview.GetZDO().SetOwner(ZNet.GetUID());
             Engine.StepFrame();
             Assert.Equal("SwordBronze".GetStableHashCode(), away.GetAttachedItem(2));
-            Assert.Equal(2, inv.CountItems("$item_helmet_bronze"));
+            Assert.Equal(2, World.Count(inv, "$item_helmet_bronze"));
 
             GameObject ward = new GameObject("guard_stone");
             ward.transform.position = away.transform.position;

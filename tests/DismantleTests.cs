@@ -72,9 +72,9 @@ namespace Tests
             Assert.Equal("$msg_privatezone", MessageHud.instance.m_shown.Last());
 
             Object.DestroyImmediate(ward);
-            int axes = player.GetInventory().CountItems("$item_axe_bronze");
+            int axes = World.Count(player.GetInventory(), "$item_axe_bronze");
             Assert.True(axe.Interact(player, false, false));
-            Assert.Equal(axes + 1, player.GetInventory().CountItems("$item_axe_bronze"));
+            Assert.Equal(axes + 1, World.Count(player.GetInventory(), "$item_axe_bronze"));
         }
     }
 }

@@ -13,7 +13,6 @@ namespace Tests
     [Collection("World")]
     public class PlacedDisplayTests
     {
-        private static bool Near(Vector3 a, Vector3 b) => (a - b).magnitude < 0.001f;
 
         [Fact]
         public void PlacedDisplaysGetAPieceLayerBoxAndLoseTheLootBeam()
@@ -39,7 +38,7 @@ namespace Tests
                 ItemDrop placed = World.Place();
                 BoxCollider box = placed.transform.Find("WeaponCrateNavBox").GetComponent<BoxCollider>();
                 Assert.Equal(LayerMask.NameToLayer("piece"), box.gameObject.layer);
-                Assert.True(Near(new Vector3(0f, 0.5f, 0f), box.center) && Near(new Vector3(0.1f, 1f, 0.1f), box.size));
+                Assert.True(World.Near(new Vector3(0f, 0.5f, 0f), box.center) && World.Near(new Vector3(0.1f, 1f, 0.1f), box.size));
                 Assert.Null(placed.GetComponent("LootBeam"));
                 Assert.Null(placed.transform.Find("beam"));
 
@@ -47,7 +46,7 @@ namespace Tests
                 placed = World.Place();
                 Assert.Equal(LayerMask.NameToLayer("item"), placed.gameObject.layer);
                 box = placed.transform.Find("WeaponCrateNavBox").GetComponent<BoxCollider>();
-                Assert.True(Near(new Vector3(0f, 0.5f, 0f), box.center) && Near(new Vector3(0.2f, 1f, 0.2f), box.size));
+                Assert.True(World.Near(new Vector3(0f, 0.5f, 0f), box.center) && World.Near(new Vector3(0.2f, 1f, 0.2f), box.size));
             });
         }
 

@@ -10,7 +10,6 @@ namespace Tests
     {
         private static GameObject Ghost => Player.m_localPlayer.m_placementGhost;
         private static bool Near(Quaternion a, Quaternion b) => Quaternion.Angle(a, b) < 0.1f;
-        private static bool Near(Vector3 a, Vector3 b) => (a - b).magnitude < 0.001f;
 
         private static void Wheel(KeyCode modifier, float delta)
         {
@@ -42,11 +41,11 @@ namespace Tests
             ZInput.SetKey(KeyCode.RightArrow, true);
             for (int i = 0; i < 5; i++) Engine.StepFrame(1f);
             ZInput.SetKey(KeyCode.RightArrow, false);
-            Assert.True(Near(new Vector3(2f, 0f, 0f), Ghost.transform.position));
+            Assert.True(World.Near(new Vector3(2f, 0f, 0f), Ghost.transform.position));
             ZInput.SetButton("AltPlace", true);
             Engine.StepFrame();
             ZInput.SetButton("AltPlace", false);
-            Assert.True(Near(new Vector3(2f, -0.4f, 0f), Ghost.transform.position));
+            Assert.True(World.Near(new Vector3(2f, -0.4f, 0f), Ghost.transform.position));
 
             MessageHud.instance.m_shown.Clear();
             World.Press(KeyCode.Keypad9);
@@ -98,7 +97,7 @@ namespace Tests
             Assert.DoesNotContain(plain, inv.GetAllItems());
             Assert.DoesNotContain(named, inv.GetAllItems());
             Assert.Contains(better, inv.GetAllItems());
-            Assert.Equal(2, inv.CountItems("$item_sword_bronze"));
+            Assert.Equal(2, World.Count(inv, "$item_sword_bronze"));
             ZDO zdo = display.m_nview.GetZDO();
             Assert.Equal(2, zdo.GetInt("BraviNia_storedCount"));
             Assert.Equal(1, display.m_itemData.m_quality);

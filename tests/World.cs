@@ -46,6 +46,12 @@ namespace Tests
 
         public static Launch Plugin => (Launch)Chainloader.PluginInfos[Launch.PluginGUID].Instance;
 
+        public static bool Near(Vector3 a, Vector3 b) => (a - b).magnitude < 0.001f;
+
+        /// <summary>Units of the item with this name the inventory holds.</summary>
+        public static int Count(Inventory inv, string name) =>
+            inv.GetAllItems().Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+
         /// <summary>A database like the game's, with these items added.</summary>
         public static ObjectDB Database(IEnumerable<GameObject> extra, bool amber = true)
         {

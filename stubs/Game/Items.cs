@@ -242,8 +242,6 @@ public class Inventory
             amount -= take;
         }
     }
-
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 }
 
 public class CraftingStation : MonoBehaviour
@@ -287,16 +285,12 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot)
     {
         var made = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs)
-            if (effect.m_enabled && effect.m_prefab != null && (effect.m_variant < 0 || effect.m_variant == variant))
-            {
-                GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
-                if (effect.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-                made.Add(go);
-            }
+            if (effect.m_enabled && effect.m_prefab != null)
+                made.Add(UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot));
         return made.ToArray();
     }
 }
