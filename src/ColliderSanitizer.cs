@@ -42,9 +42,8 @@ namespace BraviNia
                 if (!shouldRemove)
                     continue;
 
-                // Destroy is deferred to the end of the frame, but the check below still runs in
-                // this frame.
-                Object.Destroy(mc);
+                // Destroyed at once, so the collider check below no longer finds it.
+                Object.DestroyImmediate(mc);
 
                 if (debugLog)
                 {

@@ -35,7 +35,9 @@ public static class CrateHints
             bool visible = player != null && __instance.m_buildHints != null && __instance.m_buildHints.activeSelf &&
                 player.InPlaceMode() && WeaponCrateBuilder.CrateTable != null &&
                 player.m_buildPieces == WeaponCrateBuilder.CrateTable && !ZInput.IsGamepadActive();
-            // Rows are built once, the first time they would be visible.
+            // Rows are built the first time they would be visible, and again once the hint panel
+            // that held them is destroyed.
+            s_rows.RemoveAll(row => row == null);
             if (visible && s_rows.Count == 0 && !s_failed)
                 Build(__instance);
             // Rows are only toggled when their state differs, and destroyed rows are skipped.

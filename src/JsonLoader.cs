@@ -72,8 +72,14 @@ namespace BraviNia
             foreach (string filePath in files){
                 string fileName = Path.GetFileNameWithoutExtension(filePath);  // Lets just use as the key without .json extention
                 string jsonText = File.ReadAllText(filePath);
-                // A malformed file throws here and stops loading the remaining files.
-                JsonData jsonData = JsonMapper.ToObject(jsonText); // Parse JSON
+                JsonData jsonData;
+                try{
+                    jsonData = JsonMapper.ToObject(jsonText); // Parse JSON
+                }catch (JsonException ex){
+                    // A malformed file is skipped, so the remaining files still load.
+                    Debug.LogError("ZBraviNia: Loading FAILED file: " + filePath + " (" + ex.Message + ")");
+                    continue;
+                }
                 Dictionary<string, string> translation = new Dictionary<string, string>();
                 
 

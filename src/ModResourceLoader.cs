@@ -139,12 +139,10 @@ namespace BraviNia
                 return null;
             }
 
-            // The stream is disposed after LoadFromStream returns.
-            using (Stream s = asm.GetManifestResourceStream(resourceName))
-            {
-                if (s == null) return null;
-                return AssetBundle.LoadFromStream(s);
-            }
+            // The stream stays open: the bundle reads its assets from it for as long as it is loaded.
+            Stream s = asm.GetManifestResourceStream(resourceName);
+            if (s == null) return null;
+            return AssetBundle.LoadFromStream(s);
         }
     }
 }

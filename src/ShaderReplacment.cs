@@ -16,8 +16,7 @@ namespace BraviNia
                 return null;
             }
 
-            // Searches the shaders list filled by runMaterialFix, not the array fetched above.
-            return shaders.Find(x => x.name == name);
+            return Array.Find(array, x => x.name == name);
         }
 
         public static Shader GetShaderByName(string name)
@@ -222,7 +221,8 @@ namespace BraviNia
             if (name.Contains("Standard Surface"))
             {
                 result = name.Replace("Custom", "Particles");
-                result = result.Replace("Standard Surface2", "Standard Surface");
+                result = result.Replace("Standard Surface", "Standard Surface2");
+                result = result.Replace("Standard Surface22", "Standard Surface2");
             }
             if (name.Contains("Standard Unlit"))
             {

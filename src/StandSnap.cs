@@ -510,7 +510,8 @@ namespace BraviNia
                 || m_item.m_equipped)
                 return;
             ZDO zdo = m_stand.m_nview.GetZDO();
-            GameObject prefab = m_item.m_dropPrefab != null ? m_item.m_dropPrefab : ObjectDB.instance.GetItemPrefab(m_item.m_shared.m_name);
+            GameObject prefab = m_item.m_dropPrefab != null ? m_item.m_dropPrefab
+                : ObjectDB.instance.m_items.Find(x => x.GetComponent<ItemDrop>().m_itemData.m_shared.m_name == m_item.m_shared.m_name);
             if (prefab == null)
                 return;
             // The displaced item is read before the slot is overwritten, because after the writes

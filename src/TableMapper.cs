@@ -87,6 +87,8 @@ namespace BraviNia
             runeforge = FindStation(pieces, "piece_runeforge_bal", "blackforge");
             magetable = FindStation(pieces, "piece_magetable", "piece_workbench");
             fletcher = FindStation(pieces, "piece_fletcher_bal", "piece_workbench");
+            tannery = FindStation(pieces, "piece_tannery_bal", "piece_workbench");
+            grill = FindStation(pieces, "piece_grill_bal", "piece_workbench");
             shamantable = FindStation(pieces, "piece_shamantable_bal", "piece_magetable");
             foodtable = FindStation(pieces, "piece_preptable", "piece_workbench");
             alchemylab = FindStation(pieces, "piece_MeadCauldron", "piece_workbench");

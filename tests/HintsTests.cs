@@ -32,6 +32,15 @@ namespace Tests
             Player.m_localPlayer.EquipItem(Player.m_localPlayer.GetInventory().AddItem("Hammer", 1, 1));
             Engine.StepFrame();
             Assert.All(rows, row => Assert.False(row.activeSelf));
+
+            // Back to the main menu and into a world again: the game makes a new HUD.
+            Object.DestroyImmediate(BuildUi.instance.transform.root.gameObject);
+            Object.Instantiate(GameHost.GameBundle.LoadAsset<GameObject>("_Hud"));
+            GameHost.EnterWorld();
+            World.HoldCrate();
+            Engine.StepFrame();
+            keyboard = BuildUi.instance.GetComponent<KeyHints>().m_buildHints.transform.Find("Keyboard");
+            Assert.Equal(5, keyboard.Cast<Transform>().Count(t => t.name.StartsWith("WeaponCrateHint ") && t.gameObject.activeSelf));
         }
     }
 }

@@ -21,15 +21,19 @@ namespace Tests
             {
                 GameObject bare = World.Copy("SwordBronze", "ModSwordBare");
                 foreach (Collider c in bare.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(c);
-                bare.transform.Find("attach").gameObject.AddComponent<MeshCollider>().sharedMesh = new Mesh { isReadable = false };
+                bare.transform.Find("attach").name = "blade";
+                new GameObject("attach").transform.SetParent(bare.transform, false);
                 var beam = new GameObject("beam");
                 beam.transform.SetParent(bare.transform, false);
                 bare.AddComponent<LootBeam>()._beam = beam;
                 GameObject meshRoot = World.Copy("SwordBronze", "ModSwordMeshRoot");
+                foreach (Collider c in meshRoot.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(c);
                 meshRoot.AddComponent<MeshCollider>().sharedMesh =
                     new Mesh { isReadable = false, bounds = new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(0.2f, 1f, 0.2f)) };
+                meshRoot.transform.Find("attach").gameObject.AddComponent<MeshCollider>().sharedMesh = new Mesh { isReadable = false };
                 ObjectDB.instance.CopyOtherDB(World.Database(new[] { bare, meshRoot }));
                 Engine.StepFrame();
+                Assert.IsType<CapsuleCollider>(meshRoot.transform.Find("attach").GetComponent<Collider>());
                 Inventory inv = World.HoldCrate().GetInventory();
                 inv.AddItem("ModSwordBare", 2, 1);
                 inv.AddItem("ModSwordMeshRoot", 2, 1);

@@ -48,6 +48,8 @@ namespace Tests
             CraftingStation workbench = ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<CraftingStation>();
             Assert.Same(workbench, TableMapper.workbench);
             Assert.Same(workbench, TableMapper.cauldron);
+            Assert.Same(workbench, TableMapper.tannery);
+            Assert.Same(workbench, TableMapper.grill);
             Assert.Null(TableMapper.ironworks);
         }
 

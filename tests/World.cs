@@ -34,6 +34,7 @@ namespace Tests
                 "{\"item_weaponcrate_bal\": \"Weapon Crate\", \"tag_weaponcrate_type_swords_bal\": \"Blades\", \"test_only_english\": \"English only\"}");
             File.WriteAllText(Path.Combine(config, "ZBraviNia-translation", "Polish.json"),
                 "{\"item_weaponcrate_bal\": \"Skrzynia na bron\"}");
+            File.WriteAllText(Path.Combine(config, "ZBraviNia-translation", "German.json"), "{\"item_weaponcrate_bal\": }");
             Chainloader.Load(Root, typeof(Launch).Assembly);
             string otherMod = Path.Combine(Root, "plugins", "OtherMod");
             Directory.CreateDirectory(otherMod);

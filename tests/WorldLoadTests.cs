@@ -25,6 +25,7 @@ namespace Tests
                 Assert.Equal("Skrzynia na bron", Word("item_weaponcrate_bal"));
                 Assert.Equal("$test_only_english", Word("test_only_english"));
 
+                Assert.Null(BrivovelTranslator.getLanguage("German"));
                 Localization.instance.LoadCSV("German");
                 Assert.Equal("Weapon Crate", Word("item_weaponcrate_bal"));
 
@@ -97,7 +98,7 @@ namespace Tests
         [InlineData("Brivovel/Piece", "Custom/Piece")]
         [InlineData("Brivovel/ Bumped", "Lux Lit Particles/ Bumped")]
         [InlineData("Brivovel/ Tess Bumped", "Lux Lit Particles/ Tess Bumped")]
-        [InlineData("Brivovel/Standard Surface2", "Particles/Standard Surface")]
+        [InlineData("Brivovel/Standard Surface2", "Particles/Standard Surface2")]
         [InlineData("Brivovel/Standard Unlit", "Particles/Standard Unlit2")]
         [InlineData("Brivovel/Standard Unlit2", "Particles/Standard Unlit2")]
         public void BrivovelShaderNamesMapToTheGameNames(string shader, string game)
