@@ -345,8 +345,8 @@ namespace BraviNia
       Animator animator = rig.GetComponentInChildren<Animator>(true);
       int poseValue = PoseValues[pose];
       // Only "Stand" (value 0) swaps in the Player controller. If the Player prefab is not
-      // registered, v stays null and the else branch below is taken.
-      RuntimeAnimatorController v = poseValue == 0 ? PlayerController() : null;
+      // registered, playerController stays null and the else branch below is taken.
+      RuntimeAnimatorController playerController = poseValue == 0 ? PlayerController() : null;
 
       if (animator != null)
       {
@@ -355,8 +355,8 @@ namespace BraviNia
         // Animation events are off so clip events find no handlers on the rig.
         animator.fireEvents = false;
 
-        if (v != null)
-          animator.runtimeAnimatorController = v;
+        if (playerController != null)
+          animator.runtimeAnimatorController = playerController;
       }
 
       // The display's own renderers step aside for the look.
@@ -375,7 +375,7 @@ namespace BraviNia
       holder.SetActive(true);
       if (animator != null)
       {
-        if (poseValue == 0 && v != null)
+        if (poseValue == 0 && playerController != null)
         {
           animator.SetBool("wakeup", false);
           animator.SetBool("onGround", true);

@@ -93,12 +93,12 @@ namespace BraviNia
 					ObjectDB.instance.m_items.Add(newPrefab);
 					// The private hash lookup is filled by hand so GetItemPrefab finds the item
 					// without rebuilding the database.
-					var m_itemByHash = (Dictionary<int, GameObject>)typeof(ObjectDB)
+					var itemByHash = (Dictionary<int, GameObject>)typeof(ObjectDB)
 					.GetField("m_itemByHash", BindingFlags.Instance | BindingFlags.NonPublic)
 					.GetValue(ObjectDB.instance);
 					// Keyed by the stable hash of the prefab name, matching how ObjectDB looks
 					// items up.
-					m_itemByHash[newPrefab.name.GetStableHashCode()] = newPrefab;
+					itemByHash[newPrefab.name.GetStableHashCode()] = newPrefab;
 				}
 				else
 				{

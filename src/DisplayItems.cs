@@ -705,9 +705,9 @@ namespace BraviNia
                 if (__instance != Player.m_localPlayer || ghost == null
                     || ghost.GetComponent<WeaponCrateRotatePatch.WeaponCratePieceMarker>() == null)
                     return;
-                Piece bufferPiece = ghost.GetComponent<Piece>();
+                Piece ghostPiece = ghost.GetComponent<Piece>();
                 // Water placement rules change what the ray test accepts.
-                bool water = bufferPiece != null && (bufferPiece.m_waterPiece || bufferPiece.m_noInWater);
+                bool water = ghostPiece != null && (ghostPiece.m_waterPiece || ghostPiece.m_noInWater);
                 Vector3 point; Vector3 normal; Piece piece; Heightmap heightmap; Collider waterSurface;
                 if (!__instance.PieceRayTest(out point, out normal, out piece, out heightmap, out waterSurface, water)
                     || piece == null)

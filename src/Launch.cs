@@ -57,17 +57,17 @@ namespace BraviNia
             /// selected language.
             /// </summary>
             static void Postfix(){
-                String lanuage;
+                String languageName;
                 Dictionary<string, string> language;
-                lanuage = Localization.instance.GetSelectedLanguage();
+                languageName = Localization.instance.GetSelectedLanguage();
 
                 // English is loaded first as the fallback; any other language replaces it
                 // wholesale, so keys missing from that file are not filled from English here.
                 language = BrivovelTranslator.getLanguage("English");
                 // Keys are the translation file names without extension, so the file must be named
                 // exactly as the game reports the language.
-                if("English" != lanuage ){
-                    Dictionary<string, string> selectedLanguage = BrivovelTranslator.getLanguage(lanuage);
+                if("English" != languageName ){
+                    Dictionary<string, string> selectedLanguage = BrivovelTranslator.getLanguage(languageName);
                     if(selectedLanguage != null){
                         language = selectedLanguage;
                     }else{

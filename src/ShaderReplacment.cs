@@ -129,8 +129,8 @@ namespace BraviNia
 
         public static void getMeShaders()
         {
-            AssetBundle[] bundheys = Resources.FindObjectsOfTypeAll<AssetBundle>();
-            foreach (AssetBundle bundle in bundheys)
+            AssetBundle[] bundles = Resources.FindObjectsOfTypeAll<AssetBundle>();
+            foreach (AssetBundle bundle in bundles)
             {
                 IEnumerable<Shader> enumerable;
                 try

@@ -159,7 +159,7 @@ namespace BraviNia
         private static void Show(Player player, ArmorStand stand, int slot, ItemDrop drop)
         {
             ArmorStand.ArmorStandSlot armorSlot = stand.m_slots[slot];
-            GameObject itemInstance = ObjectDB.instance.GetItemPrefab(s_itemName);
+            GameObject itemPrefab = ObjectDB.instance.GetItemPrefab(s_itemName);
             string candidate = Localization.instance.Localize(drop.m_itemData.m_shared.m_name);
             // Hash 0 means the slot is empty, so the message offers a put rather than a swap.
             int attachedHash = stand.GetAttachedItem(slot);
@@ -168,7 +168,7 @@ namespace BraviNia
                 player.Message(MessageHud.MessageType.Center, Text("tag_weaponcrate_swap_bal", "Swap") + ": " + Localization.instance.Localize(attachedPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name) + " > " + candidate);
             else
                 player.Message(MessageHud.MessageType.Center, Text("tag_weaponcrate_put_on_bal", "Put on") + ": " + candidate);
-            if (itemInstance == null || stand.m_visEquipment == null)
+            if (itemPrefab == null || stand.m_visEquipment == null)
                 return;
             // The clone is made from the registered stand prefab, not from the live stand.
             GameObject standPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(stand.gameObject)) : null;
@@ -204,16 +204,16 @@ namespace BraviNia
             foreach (Renderer r in clone.GetComponentsInChildren<Renderer>(true))
                 r.enabled = false;
             // The animator is disabled so the copied bone pose is not overwritten.
-            Animator pleft = clone.GetComponentInChildren<Animator>(true);
-            if (pleft != null)
-                pleft.enabled = false;
+            Animator animator = clone.GetComponentInChildren<Animator>(true);
+            if (animator != null)
+                animator.enabled = false;
 
             preview.SetActive(true);
             // Chest and legs pieces follow the stand's pose instead of the prefab's rest pose.
             CopyBones(visTransform, clone.transform);
 
             ItemDrop.ItemData data = drop.m_itemData;
-            vis.SetItem(armorSlot.m_slot, itemInstance.name.GetStableHashCode(), data.m_variant, data.m_quality);
+            vis.SetItem(armorSlot.m_slot, itemPrefab.name.GetStableHashCode(), data.m_variant, data.m_quality);
 
             s_preview = preview;
             // The live stand's current item in this slot is hidden, so only the candidate shows.
