@@ -47,7 +47,7 @@ namespace BraviNia
         private void loadItems(string basePath)
         {
             string itempath = basePath;
-            string[] itemNameList = new string[] {"WeaponCrate_bal"};
+            string[] itemNameList = new string[] {Launch.WeaponCratePrefabName};
 
             addNewPrefabToCollection(itemNameList, itempath, itemPrefabs, "item", false);
         }

@@ -28,7 +28,7 @@ namespace BraviNia
 
         private void EnsureWeaponCrateRecipe()
         {
-            const string resultItemPrefab = "WeaponCrate_bal";
+            const string resultItemPrefab = Launch.WeaponCratePrefabName;
             string recipeName = "Recipe_" + resultItemPrefab;
 
             // Injecting puts the crate prefab into ObjectDB.m_items even when it was found only in

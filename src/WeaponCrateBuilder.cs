@@ -28,12 +28,12 @@ namespace BraviNia
             if (db == null) return;
 
             PieceTable crateTable;
-            if (!TryGetCratePieceTable(db, "WeaponCrate_bal", out crateTable)) return;
+            if (!TryGetCratePieceTable(db, Launch.WeaponCratePrefabName, out crateTable)) return;
 
             GameObject templateGo;
             Piece templatePiece;
             WearNTear templateWnt;
-            if (!TryResolveTemplateAll("FierySvinstew", out templateGo, out templatePiece, out templateWnt)) return;
+            if (!TryResolveTemplateAll(Launch.TemplatePrefabName, out templateGo, out templatePiece, out templateWnt)) return;
 
             // CrateTable is set only after both the table and a template resolve.
             CrateTable = crateTable;
@@ -69,7 +69,7 @@ namespace BraviNia
                     continue;
 
                 // Weapons go to the Meads category and armour to Food.
-                Piece.PieceCategory cat = isWeapon ? Piece.PieceCategory.Meads : Piece.PieceCategory.Food;
+                Piece.PieceCategory cat = isWeapon ? Launch.WeaponCategory : Launch.ArmorCategory;
                 // Preparing and assigning a category come before the copy check, so an FW_/SP_
                 // copy still gets its Piece and WearNTear but stays out of the table.
                 if (!PrepareBuildPiece(prefab, drop, templatePiece, templateWnt, templateSparkles, cat)) continue;
@@ -90,9 +90,9 @@ namespace BraviNia
             // Manual lists run after the automatic pass. Their category comes from the list, not
             // the item type, and they skip the copy check, so a copy named there is added.
             addedCountWeapons += AddManualList(db, crateTable, includeWeps, exclude, templatePiece, templateWnt, templateSparkles,
-                                               Piece.PieceCategory.Meads, ref skippedNoIcon, ref skippedNoVisual);
+                                               Launch.WeaponCategory, ref skippedNoIcon, ref skippedNoVisual);
             addedCountArmors  += AddManualList(db, crateTable, includeArmor, exclude, templatePiece, templateWnt, templateSparkles,
-                                              Piece.PieceCategory.Food, ref skippedNoIcon, ref skippedNoVisual);
+                                              Launch.ArmorCategory, ref skippedNoIcon, ref skippedNoVisual);
 
             CrateCategories.LogSummary();
             Debug.Log(Launch.projectName + $" WeaponCrate pieces ensured. Weapons={addedCountWeapons} Armors={addedCountArmors} " +
@@ -233,7 +233,7 @@ namespace BraviNia
                 if (!PrepareBuildPiece(prefab, drop, templatePiece, templateWnt, templateSparkles, category))
                     continue;
 
-                CrateCategories.Assign(prefab, drop, category == Piece.PieceCategory.Meads);
+                CrateCategories.Assign(prefab, drop, category == Launch.WeaponCategory);
 
                 if (EnsureInPieceTable(table, prefab)) added++;
             }
@@ -436,7 +436,7 @@ namespace BraviNia
                 s_repair.GetComponent<Piece>().m_usage = 0;
             }
 
-            GameObject crate = db.GetItemPrefab("WeaponCrate_bal");
+            GameObject crate = db.GetItemPrefab(Launch.WeaponCratePrefabName);
             ItemDrop crateDrop = crate != null ? crate.GetComponent<ItemDrop>() : null;
             Sprite crateIcon = (crateDrop != null && crateDrop.m_itemData.m_shared.m_icons != null
                 && crateDrop.m_itemData.m_shared.m_icons.Length > 0) ? crateDrop.m_itemData.m_shared.m_icons[0] : null;

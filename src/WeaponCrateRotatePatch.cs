@@ -246,7 +246,7 @@ namespace BraviNia
         {
             local = new Bounds();
 
-            var rig = ghost.Find("WeaponCrateArmorRig");
+            var rig = ghost.Find(ArmorRig.RigName);
             if (rig != null)
             {
                 var rb = rig.GetComponent<ArmorRigBounds>();
