@@ -119,9 +119,8 @@ namespace BraviNia
 
         internal static void AddConfigEntry<T>(ConfigEntry<T> entry)
         {
-             ServerSync.SyncedConfigEntry<T> syncedEntry=sync.AddConfigEntry(entry);
             // Marks the entry as server-controlled so the server copy replaces the client copy.
-            syncedEntry.SynchronizedConfig = true;
+            sync.AddConfigEntry(entry).SynchronizedConfig = true;
         }
 
         internal static void Reset()

@@ -42,7 +42,7 @@ namespace BraviNia
         {
             if (!IsObjectDBValid())
                 return;
-            if (!(status != null))
+            if (status == null)
             {
                 Debug.LogError(Launch.projectName + ":  Status not found");
                 return;
@@ -60,7 +60,7 @@ namespace BraviNia
         {
             if (!IsObjectDBValid())
                 return;
-            if (!(recipe != null))
+            if (recipe == null)
             {
                 Debug.LogError(Launch.projectName + ":  Recipe not found");
                 return;

@@ -137,7 +137,7 @@ namespace BraviNia
                 {
                     // Streamed scene bundles cannot use LoadAllAssets, so each asset is loaded by
                     // name and nulls are filtered.
-                    enumerable = ((!bundle.isStreamedSceneAssetBundle || !bundle) ? bundle.LoadAllAssets<Shader>() : (from shader in bundle.GetAllAssetNames().Select(new Func<string, Shader>(bundle.LoadAsset<Shader>))
+                    enumerable = ((!bundle.isStreamedSceneAssetBundle || !bundle) ? bundle.LoadAllAssets<Shader>() : (from shader in bundle.GetAllAssetNames().Select(bundle.LoadAsset<Shader>)
                                                                                                                       where shader != null
                                                                                                                       select shader));
                 }
